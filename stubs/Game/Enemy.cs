@@ -211,7 +211,8 @@ public class EnemyJump : MonoBehaviour
 }
 
 /// <summary>
-/// Moves its object in a straight line toward its destination at the speed it was given.
+/// Moves its object in a straight line over the floor toward its destination at the speed it was
+/// given.
 /// </summary>
 public class EnemyNavMeshAgent : MonoBehaviour
 {
@@ -251,7 +252,9 @@ public class EnemyNavMeshAgent : MonoBehaviour
         disableTimer -= dt;
         AgentVelocity = Vector3.zero;
         if (!HasPath || stopTimer > 0f || disableTimer > 0f) return;
+        // The agent keeps to the floor it stands on.
         var to = Destination - transform.position;
+        to.y = 0f;
         float step = (overrideTimer > 0f ? overrideSpeed : DefaultSpeed) * dt;
         var move = to.magnitude <= step ? to : to.normalized * step;
         transform.position += move;
