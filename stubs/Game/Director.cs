@@ -155,14 +155,10 @@ public class DebugCommandHandler : MonoBehaviour
 public class CameraShake : MonoBehaviour
 {
     public int shakes;
-    public float lastStrength;
-    public Vector3 lastPosition;
 
     public void ShakeDistance(float strength, float distanceMin, float distanceMax, Vector3 position, float time)
     {
         shakes++;
-        lastStrength = strength;
-        lastPosition = position;
     }
 }
 

@@ -193,13 +193,11 @@ public class EnemyStateInvestigate : MonoBehaviour
 public class EnemyJump : MonoBehaviour
 {
     public bool jumping;
-    public Vector3 jumpDirection;
     private float timer;
 
     public void StuckTrigger(Vector3 direction)
     {
         jumping = true;
-        jumpDirection = direction;
         timer = 0.5f;
     }
 

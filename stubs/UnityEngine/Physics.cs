@@ -100,8 +100,6 @@ namespace UnityEngine
 
     public static class Physics
     {
-        public const int DefaultRaycastLayers = ~(1 << 2);
-
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask)
         {
             return Raycast(origin, direction, out _, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
