@@ -83,11 +83,6 @@ namespace UnityEngine
             return RuntimeHelpers.GetHashCode(this);
         }
 
-        public override string ToString()
-        {
-            return name + " (" + GetType().Name + ")";
-        }
-
         /// <summary>
         /// The components of type T on every active object of the scene.
         /// </summary>
