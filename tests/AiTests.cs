@@ -1,4 +1,3 @@
-using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -7,9 +6,6 @@ namespace DAYR.Tests
     [Collection("Game")]
     public class AiTests
     {
-        private static PlayerAvatar Target(EnemyDayr dayr) =>
-            (PlayerAvatar)typeof(EnemyDayr).GetField("target", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dayr);
-
         [Fact]
         public void SpawnedByTheCommandItHitsAPlayerInViewForDamage()
         {
@@ -138,14 +134,14 @@ namespace DAYR.Tests
             Assert.True(Host.StepUntil(() => dayr.State == DayrState.Idle, 2f));
             body.Grab(player);
             Assert.Equal(DayrState.Notice, dayr.State);
-            Assert.Same(player, Target(dayr));
+            Assert.Same(player, Host.Target(dayr));
 
             Assert.True(Host.StepUntil(() => dayr.State == DayrState.Chase, 2f));
             var other = Game.AddPlayer(new Vector3(0f, 0f, 50f));
             other.isDisabled = true;
             body.Grab(other);
             Assert.Equal(DayrState.Chase, dayr.State);
-            Assert.Same(player, Target(dayr));
+            Assert.Same(player, Host.Target(dayr));
         }
     }
 }

@@ -48,6 +48,12 @@ namespace DAYR.Tests
             return EnemyDirector.instance.Spawn(DayrSetup)[0].GetComponentInChildren<EnemyDayr>();
         }
 
+        /// <summary>
+        /// The player DAYR is after, from its private field.
+        /// </summary>
+        public static PlayerAvatar Target(EnemyDayr dayr) =>
+            (PlayerAvatar)typeof(EnemyDayr).GetField("target", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(dayr);
+
         public static EnemyDayr[] Spawned() => UnityEngine.Object.FindObjectsOfType<EnemyDayr>();
 
         /// <summary>

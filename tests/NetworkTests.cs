@@ -53,7 +53,7 @@ namespace DAYR.Tests
             var copyView = copy.GetComponent<PhotonView>();
             foreach (var message in PhotonNetwork.Sent.Where(m => m.View == view && m.To == null).ToList()) message.Deliver(copyView);
             Assert.Equal(DayrState.Attack, copy.State);
-            Assert.Same(player, typeof(EnemyDayr).GetField("target", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(copy));
+            Assert.Same(player, Host.Target(copy));
             var hurt = copy.transform.parent.GetComponentInChildren<HurtCollider>(true);
             Engine.Run(0.5f);
             Assert.True(hurt.gameObject.activeSelf);
