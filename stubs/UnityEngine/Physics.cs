@@ -121,7 +121,7 @@ namespace UnityEngine
         {
             var dir = direction.normalized;
             var hits = new List<RaycastHit>();
-            foreach (var box in all())
+            foreach (var box in LiveBoxes())
             {
                 if ((layerMask & (1 << box.gameObject.layer)) == 0) continue;
                 if (box.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore) continue;
@@ -133,7 +133,7 @@ namespace UnityEngine
             return hits.ToArray();
         }
 
-        internal static List<BoxCollider> all()
+        internal static List<BoxCollider> LiveBoxes()
         {
             BoxCollider.all.RemoveAll(b => b.destroyed);
             return BoxCollider.all.FindAll(b => b.Live);
