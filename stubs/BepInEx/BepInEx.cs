@@ -215,7 +215,6 @@ namespace BepInEx.Configuration
             }
         }
 
-        public T DefaultValue => (T)Default;
         internal override object Boxed => value;
 
         /// <summary>

@@ -267,11 +267,15 @@ public class EnemyRigidbody : MonoBehaviour
 {
     public Enemy enemy;
     public float notMovingTimer;
-    public float idleTimer;
     public PlayerAvatar onGrabbedPlayerAvatar;
     public UnityEvent onGrabbed = new UnityEvent();
 
-    public void IdleSet(float time) => idleTimer = time;
+    /// <summary>
+    /// The body follows the agent, so a halted agent already holds it still.
+    /// </summary>
+    public void IdleSet(float time)
+    {
+    }
 
     /// <summary>
     /// Host side: a player grabs the body.
@@ -286,7 +290,6 @@ public class EnemyRigidbody : MonoBehaviour
     {
         var last = transform.position;
         transform.SetPositionAndRotation(enemy.transform.position, enemy.transform.rotation);
-        idleTimer -= Time.deltaTime;
         if (Vector3.Distance(last, transform.position) < 0.1f * Time.deltaTime) notMovingTimer += Time.deltaTime;
         else notMovingTimer = 0f;
     }

@@ -21,7 +21,6 @@ namespace Photon.Realtime
 
         public int ActorNumber { get; }
         public string NickName { get; }
-        public bool IsMasterClient => this == Pun.PhotonNetwork.MasterClient;
         public override string ToString() => "#" + ActorNumber + " " + NickName;
     }
 }
@@ -31,8 +30,7 @@ namespace Photon.Pun
     public enum RpcTarget
     {
         All,
-        Others,
-        MasterClient
+        Others
     }
 
     [AttributeUsage(AttributeTargets.Method)]
@@ -122,10 +120,9 @@ namespace Photon.Pun
 
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
-            bool local = target == RpcTarget.All || (target == RpcTarget.MasterClient && PhotonNetwork.IsMasterClient);
-            if (PhotonNetwork.InRoom && (target != RpcTarget.MasterClient || !local))
+            if (PhotonNetwork.InRoom)
                 PhotonNetwork.Sent.Add(new RpcMessage { View = this, Method = methodName, Parameters = parameters, Sender = PhotonNetwork.LocalPlayer, Target = target });
-            if (local) Run(methodName, parameters, PhotonNetwork.LocalPlayer);
+            if (target == RpcTarget.All) Run(methodName, parameters, PhotonNetwork.LocalPlayer);
         }
 
         public void RPC(string methodName, Player targetPlayer, params object[] parameters)

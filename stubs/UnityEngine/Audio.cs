@@ -69,7 +69,6 @@ namespace UnityEngine.Events
         private readonly System.Collections.Generic.List<UnityAction> calls = new System.Collections.Generic.List<UnityAction>();
 
         public void AddListener(UnityAction call) => calls.Add(call);
-        public void RemoveListener(UnityAction call) => calls.Remove(call);
 
         public void Invoke()
         {

@@ -40,7 +40,6 @@ namespace UnityEngine
         public bool HasProperty(string name) => shader != null && shader.properties.Contains(name);
         private T Get<T>(string name) => values.TryGetValue(name, out var v) ? (T)v : default;
         public float GetFloat(string name) => Get<float>(name);
-        public Color GetColor(string name) => Get<Color>(name);
         public Texture GetTexture(string name) => Get<Texture>(name);
         public void SetFloat(string name, float value) => values[name] = value;
         public void SetColor(string name, Color value) => values[name] = value;
