@@ -39,14 +39,14 @@ namespace DAYR.Tests
             var corpse = Find("DAYR Corpse").transform;
             var head = corpse.Find("DAYR Model/bone_hips/bone_spine1/bone_spine2/bone_chest/bone_head");
             Assert.Equal(0f, corpse.position.y);
-            Assert.Equal(10, Math.Round(Quaternion.Angle(Quaternion.identity, head.localRotation)));
+            Assert.Equal(10, Host.Angle(head));
 
             Engine.Step();
             Assert.Equal(orbs + 1, ValuableObject.spawned.Count);
             Assert.Equal(8000f, ValuableObject.spawned[orbs].dollarValueCurrent);
             Assert.NotNull(ValuableObject.spawned[orbs].GetComponent<EnemyValuable>());
             Engine.Run(0.2f);
-            Assert.Equal(60, Math.Round(Quaternion.Angle(Quaternion.identity, head.localRotation)));
+            Assert.Equal(60, Host.Angle(head));
 
             Engine.Run(2.7f);
             Assert.Null(Find("DAYR Death Voice"));

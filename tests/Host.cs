@@ -54,6 +54,11 @@ namespace DAYR.Tests
         public static PlayerAvatar Target(EnemyDayr dayr) =>
             (PlayerAvatar)typeof(EnemyDayr).GetField("target", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(dayr);
 
+        /// <summary>
+        /// How far a bone is turned from its rest, in whole degrees.
+        /// </summary>
+        public static int Angle(Transform bone) => (int)Math.Round(Quaternion.Angle(Quaternion.identity, bone.localRotation));
+
         public static EnemyDayr[] Spawned() => UnityEngine.Object.FindObjectsOfType<EnemyDayr>();
 
         /// <summary>

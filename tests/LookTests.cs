@@ -9,8 +9,6 @@ namespace DAYR.Tests
         private static Transform Bone(EnemyDayr dayr, string name) =>
             dayr.transform.parent.GetComponentsInChildren<Transform>(true).Single(t => t.name == "bone_" + name);
 
-        private static int Angle(Transform bone) => (int)Math.Round(Quaternion.Angle(Quaternion.identity, bone.localRotation));
-
         private static float Signed(float degrees) => degrees > 180f ? degrees - 360f : degrees;
 
         [Fact]
@@ -23,7 +21,7 @@ namespace DAYR.Tests
             var seen = new HashSet<(DayrState, int)>();
             void Watch(Func<bool> until, float seconds) => Host.StepUntil(() =>
             {
-                seen.Add((dayr.State, Angle(head)));
+                seen.Add((dayr.State, Host.Angle(head)));
                 return until();
             }, seconds);
 
@@ -51,7 +49,7 @@ namespace DAYR.Tests
             var spine = Bone(dayr, "spine1");
             var chest = Bone(dayr, "chest");
             Engine.Run(1f);
-            Assert.Equal(0, Angle(spine));
+            Assert.Equal(0, Host.Angle(spine));
             Assert.Equal(2, health.instancedMaterials.Count);
             Assert.DoesNotContain(health.instancedMaterials, m => DayrPrefab.Materials.Contains(m));
 
@@ -60,15 +58,15 @@ namespace DAYR.Tests
             health.Hurt(1, Vector3.forward);
             Assert.All(health.instancedMaterials, m => Assert.Equal(1f, m.GetFloat("_ColorOverlayAmount")));
             Engine.Step(0.07f);
-            Assert.Equal(9, Angle(spine));
+            Assert.Equal(9, Host.Angle(spine));
             Assert.Equal(-8f, Signed(chest.localRotation.eulerAngles.y), 0);
             health.Hurt(1, Vector3.forward);
             Engine.Step(0.01f);
             Assert.Equal(-8f, Signed(chest.localRotation.eulerAngles.y), 0);
             Engine.Step(0.19f);
-            Assert.Equal(2, Angle(spine));
+            Assert.Equal(2, Host.Angle(spine));
             Engine.Step(0.25f);
-            Assert.Equal(0, Angle(spine));
+            Assert.Equal(0, Host.Angle(spine));
 
             health.Hurt(1, Vector3.forward);
             Engine.Step(0.07f);
@@ -90,7 +88,7 @@ namespace DAYR.Tests
                     body.position += new Vector3(speed / 60f, 0f, 0f);
                     return false;
                 }, 1f);
-                return Angle(head);
+                return Host.Angle(head);
             }
 
             Assert.Equal(20, Moving(2.7f));
