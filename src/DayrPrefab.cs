@@ -157,11 +157,11 @@ namespace DAYR
             }
 
             AudioSource lowpass = null;
-            foreach (var source2 in prefab.GetComponentsInChildren<AudioSource>(true))
+            foreach (var audioSource in prefab.GetComponentsInChildren<AudioSource>(true))
             {
-                if (source2.GetComponent<AudioLowPassLogic>() != null)
+                if (audioSource.GetComponent<AudioLowPassLogic>() != null)
                 {
-                    lowpass = source2;
+                    lowpass = audioSource;
                     break;
                 }
             }
@@ -171,10 +171,10 @@ namespace DAYR
             var visual = Child(enemyRoot, "DAYR Visual", Vector3.zero);
             var model = DayrAssets.Build(visual.transform, Materials, 0);
 
-            var asogha = model.Bones[DayrAssets.Bone("head")];
+            var headBone = model.Bones[DayrAssets.Bone("head")];
             // The voice is a clone of the base enemy's low-pass source, parented to the head bone
             // so the sound follows the head.
-            var voice = Object.Instantiate(lowpass.gameObject, asogha);
+            var voice = Object.Instantiate(lowpass.gameObject, headBone);
             voice.name = VoiceObjectName;
             voice.transform.localPosition = new Vector3(0f, 0.12f, 0.12f);
             voice.SetActive(true);
@@ -200,8 +200,8 @@ namespace DAYR
             lowpassLogic.HasCustomVolume = false;
             lowpassLogic.HasCustomFalloff = false;
 
-            var vision2 = Child(visual.transform, "Vision Transform", new Vector3(0f, 2.2f, 0.42f)).transform;
-            var kill = Child(asogha, "Kill Look At", new Vector3(0f, 0.16f, 0.14f)).transform;
+            var visionTransform = Child(visual.transform, "Vision Transform", new Vector3(0f, 2.2f, 0.42f)).transform;
+            var kill = Child(headBone, "Kill Look At", new Vector3(0f, 0.16f, 0.14f)).transform;
             var onScreenPoints = new[]
             {
                 Child(visual.transform, "On Screen Point Top", new Vector3(0f, 2.3f, 0.2f)).transform,
@@ -226,7 +226,7 @@ namespace DAYR
             hurt.enemyHost = enemy;
             hurt.gameObject.SetActive(false);
 
-            vision.VisionTransform = vision2;
+            vision.VisionTransform = visionTransform;
             vision.VisionDistance = Plugin.Cfg.VisionDistance.Value;
             enemy.KillLookAtTransform = kill;
             onScreen.points = onScreenPoints;
