@@ -85,7 +85,7 @@ namespace DAYR
 
             Enemies.RegisterEnemy(enemy);
             registered = true;
-            Plugin.Log.LogInfo("DAYR REPOLib'da ro'yxatdan o'tkazildi: \"Enemy - DAYR\"");
+            Plugin.Log.LogInfo("DAYR REPOLib'da ro'yxatdan o'tkazildi: \"" + SetupName + "\"");
         }
 
         private static T Require<T>(T value, string what) where T : class

@@ -19,7 +19,7 @@ namespace DAYR
         /// <summary>
         /// Clients compare this with the host's string and only log a warning when they differ.
         /// </summary>
-        private const string HostVersion = "0.1.4";
+        private const string HostVersion = Plugin.Version;
 
         private Enemy enemy;
         private PhotonView view;
@@ -63,7 +63,7 @@ namespace DAYR
             visual = body.GetComponentInChildren<DayrVisual>(true);
             hurtCollider = body.GetComponentInChildren<HurtCollider>(true);
             foreach (Transform child in body.GetComponentsInChildren<Transform>(true))
-                if (child.name == "DAYR Voice") { voice = child.GetComponent<AudioSource>(); break; }
+                if (child.name == DayrPrefab.VoiceObjectName) { voice = child.GetComponent<AudioSource>(); break; }
             // EnemyParent ichidagi Particles nuqtasi — o'limda ijro etiladi.
             Transform particles = parentRoot.Find("Particles");
             deathParticles = particles != null ? particles.GetComponentsInChildren<ParticleSystem>(true) : new ParticleSystem[0];
