@@ -84,7 +84,7 @@ static class DayrAssets
         HeadSmoothness = LoadTexture("DAYR.head_s.png", "DAYR_head_smoothness", linear: true);
         FlatNormal = MakeFlatNormal();
         ChaseVoice = LoadWav("DAYR.voice_chase.wav", "DAYR_voice_chase");
-        DeathVoice = LoadWav("DAYR.voice_death.wav", "DAYR_voice_death_TEMP");
+        DeathVoice = LoadWav("DAYR.voice_death.wav", "DAYR_voice_death");
         int vertices = 0;
         foreach (var mesh in Meshes) vertices += mesh.vertexCount;
         Plugin.Log.LogInfo($"Assetlar: {vertices} vertex, {BoneNames.Length} suyak, {Clips.Count} animatsiya, " +
