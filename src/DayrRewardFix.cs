@@ -1,9 +1,4 @@
 using HarmonyLib;
-using Photon.Pun;
-using Photon.Realtime;
-using REPOLib.Modules;
-using System.Runtime.CompilerServices;
-using UnityEngine;
 
 namespace DAYR
 {

@@ -1,9 +1,3 @@
-using UnityEngine;
-using HarmonyLib;
-using Photon.Pun;
-using Photon.Realtime;
-using REPOLib.Modules;
-
 namespace DAYR
 {
     /// <summary>

@@ -1,9 +1,5 @@
 using BepInEx;
 using HarmonyLib;
-using Photon.Pun;
-using Photon.Realtime;
-using REPOLib.Modules;
-using UnityEngine;
 
 namespace DAYR
 {
