@@ -514,9 +514,9 @@ namespace DAYR
 
         private void Awake()
         {
-            var enemy = transform.parent;
-            controller = enemy.GetComponentInChildren<EnemyDayr>(true);
-            var rb = enemy.GetComponentInChildren<EnemyRigidbody>(true);
+            var enemyRoot = transform.parent;
+            controller = enemyRoot.GetComponentInChildren<EnemyDayr>(true);
+            var rb = enemyRoot.GetComponentInChildren<EnemyRigidbody>(true);
 
             feet = rb.transform.Find("Feet Transform");
             if (feet == null)

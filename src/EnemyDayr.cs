@@ -59,10 +59,10 @@ namespace DAYR
             // An EnemyParent above this object is required. Vision ignores ray hits under it so
             // the monster does not block its own sight.
             parentRoot = GetComponentInParent<EnemyParent>().transform;
-            Transform body = transform.parent;
-            visual = body.GetComponentInChildren<DayrVisual>(true);
-            hurtCollider = body.GetComponentInChildren<HurtCollider>(true);
-            foreach (Transform child in body.GetComponentsInChildren<Transform>(true))
+            Transform enemyRoot = transform.parent;
+            visual = enemyRoot.GetComponentInChildren<DayrVisual>(true);
+            hurtCollider = enemyRoot.GetComponentInChildren<HurtCollider>(true);
+            foreach (Transform child in enemyRoot.GetComponentsInChildren<Transform>(true))
                 if (child.name == DayrPrefab.VoiceObjectName) { voice = child.GetComponent<AudioSource>(); break; }
             // EnemyParent ichidagi Particles nuqtasi — o'limda ijro etiladi.
             Transform particles = parentRoot.Find("Particles");
@@ -79,7 +79,7 @@ namespace DAYR
             health.onDeath.AddListener(OnDeath);
             GetComponent<EnemyVision>().onVisionTriggered.AddListener(OnVision);
             GetComponent<EnemyStateInvestigate>().onInvestigateTriggered.AddListener(OnInvestigate);
-            EnemyRigidbody rb = body.GetComponentInChildren<EnemyRigidbody>(true);
+            EnemyRigidbody rb = enemyRoot.GetComponentInChildren<EnemyRigidbody>(true);
             rb.onGrabbed.AddListener(OnGrabbed);
 
             if (voice == null) Plugin.Log.LogError("DAYR: ovoz manbasi topilmadi");
